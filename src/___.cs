@@ -146,7 +146,7 @@ internal static class 使用量
             var 鍵 = 合鍵();
             if (鍵 == null) { 状況を書く(false, "", 0); return; }
 
-            using var 申込 = new HttpRequestMessage(HttpMethod.Get, "https://api.anthropic.com/api/oauth/usage");
+            using var 申込 = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("WATCHTOWER_USAGE_URL") ?? "https://api.anthropic.com/api/oauth/usage");
             申込.Headers.TryAddWithoutValidation("Authorization", "Bearer " + 鍵);
             申込.Headers.TryAddWithoutValidation("anthropic-beta", "oauth-2025-04-20");
             申込.Headers.TryAddWithoutValidation("Accept", "application/json");
