@@ -212,10 +212,14 @@ namespace Watchtower
         private void 位置決め()
         {
             var 域 = SystemParameters.WorkArea;
-            // A NaN Left or Top means no saved position. The window then goes to the top-right
-            // corner of the work area with a 12-unit inset. For example, with a work area right
-            // edge of 1920 and a width of 400, Left is 1508.
-            if (double.IsNaN(配置.Left) || double.IsNaN(配置.Top))
+            // A NaN Left or Top means no saved position, and so does a saved place that no screen
+            // shows now (a minimized window's -32000, or a screen since removed). The window then
+            // goes to the top-right corner of the work area with a 12-unit inset. For example, with
+            // a work area right edge of 1920 and a width of 400, Left is 1508.
+            var 全画面 = new Rect(SystemParameters.VirtualScreenLeft, SystemParameters.VirtualScreenTop,
+                SystemParameters.VirtualScreenWidth, SystemParameters.VirtualScreenHeight);
+            if (double.IsNaN(配置.Left) || double.IsNaN(配置.Top)
+                || !全画面.IntersectsWith(new Rect(配置.Left, 配置.Top, Width, Height)))
             {
                 Left = 域.Right - Width - 12;
                 Top = 域.Top + 12;
@@ -936,10 +940,9 @@ namespace Watchtower
                 保管.記録("別名: 取り消し");
                 return;
             }
-            // When the entered name equals the key, the alias is cleared. The prefilled text has
-            // "Ch:" stripped, so for browser rows an unchanged name still differs from the key and
-            // gets stored.
-            状態.別名 = (新しい == キー) ? "" : 新しい;   // 元の名前と同じなら別名なし扱いに戻す
+            // When the entered name equals the key, or the key with "Ch:" stripped as it is
+            // prefilled for browser rows, the alias is cleared.
+            状態.別名 = (新しい == キー || 新しい == キー.Replace("Ch:", "")) ? "" : 新しい;   // 元の名前と同じなら別名なし扱いに戻す
             保管.記録($"別名: [{キー}] → [{新しい}]");
             保管.行設定保存(設定);
             再構築 = true;

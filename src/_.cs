@@ -132,6 +132,7 @@ internal static class 監視
                 前回CPU[p.Id] = 今;
             }
             catch { }
+            finally { p.Dispose(); }
         }
 
         // 会話の台帳(セッションID → ファイル)
@@ -157,7 +158,7 @@ internal static class 監視
         {
             if (会話.ContainsKey(pid)) continue;
             DateTime? 開始 = null;
-            try { 開始 = Process.GetProcessById(pid).StartTime; } catch { }
+            try { using var 相手 = Process.GetProcessById(pid); 開始 = 相手.StartTime; } catch { }
             if (開始 == null) continue;
             var cand = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(台帳.Values,
                 f => f.CreationTime >= 開始.Value.AddSeconds(-15) && !使用済.Contains(Path.GetFileNameWithoutExtension(f.Name))),

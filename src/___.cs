@@ -187,9 +187,10 @@ internal static class 使用量
         catch { return null; }
     }
 
-    private static JsonObject 文通読み()
+    // 読めない（別のツールが書きかけ等）なら null。空で上書きして控えを消さないため
+    private static JsonObject? 文通読み()
     {
-        try { return File.Exists(保管.使用量ファイル) ? JsonNode.Parse(File.ReadAllText(保管.使用量ファイル, Encoding.UTF8))?.AsObject() ?? new JsonObject() : new JsonObject(); } catch { return new JsonObject(); }
+        try { return File.Exists(保管.使用量ファイル) ? JsonNode.Parse(File.ReadAllText(保管.使用量ファイル, Encoding.UTF8))?.AsObject() ?? new JsonObject() : new JsonObject(); } catch { return null; }
     }
     private static void 文通書き(JsonObject o)
     {
@@ -200,6 +201,7 @@ internal static class 使用量
     { lock (錠)
     {
         var o = 文通読み();
+        if (o == null) return;
         o[名] = 値;
         文通書き(o);
     } }
@@ -208,6 +210,7 @@ internal static class 使用量
     { lock (錠)
     {
         var o = 文通読み();
+        if (o == null) return;
         o["ok"] = 成功;
         if (待機秒 > 0)
         {
@@ -226,7 +229,7 @@ internal static class 使用量
     { lock (錠)
     {
         var 申込超 = JsonNode.Parse(本文)?.AsObject();
-        var o = 文通読み();
+        var o = 文通読み() ?? new JsonObject();
         var 項目列 = new JsonArray();
         foreach (var x in 申込超?["limits"]?.AsArray() ?? new JsonArray())
         {
