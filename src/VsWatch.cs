@@ -604,9 +604,9 @@ namespace Watchtower
 
             // 順位 0 is counted as running, and 1 or 2 as needing attention. The meaning of these
             // values is set where 順位 is assigned.
-            int yobi = vs.Count(w => w.順位 == 0);
-            int nai = vs.Count(w => w.順位 == 1 || w.順位 == 2);
-            要約.Text = $"VSCode {vs.Count}窓（実行中 {yobi}・要対応 {nai}） ／ Chrome {ch.Count}窓" +
+            int 実行中数 = vs.Count(w => w.順位 == 0);
+            int 要対応数 = vs.Count(w => w.順位 == 1 || w.順位 == 2);
+            要約.Text = $"VSCode {vs.Count}窓（実行中 {実行中数}・要対応 {要対応数}） ／ Chrome {ch.Count}窓" +
                         $"    {DateTime.Now:HH:mm:ss}";
             残り更新();
         }
@@ -679,7 +679,7 @@ namespace Watchtower
             };
             部品.開閉.Click += (s, e) =>
             {
-                if (枠.DataContext is string キー2 && !string.IsNullOrEmpty(キー2)) 開閉切替(キー2);
+                if (枠.DataContext is string キー && !string.IsNullOrEmpty(キー)) 開閉切替(キー);
                 // Marking the click handled keeps it away from the row, so pressing the button
                 // does not start a drag.
                 e.Handled = true;   // 枠のドラッグへ流さない
@@ -782,10 +782,10 @@ namespace Watchtower
                 {
                     string 表示名 = 設定.TryGetValue(v.キー名, out var st) && !string.IsNullOrEmpty(st.別名)
                         ? st.別名 : v.キー名;
-                    var 項2 = new MenuItem { Header = 表示名, Tag = v.キー名 };
-                    項2.Click += (s2, e2) =>
-                    { if (!string.IsNullOrEmpty(選択中)) 所属設定(選択中, (string)項2.Tag); };
-                    部品.所属.Items.Add(項2);
+                    var 項 = new MenuItem { Header = 表示名, Tag = v.キー名 };
+                    項.Click += (s2, e2) =>
+                    { if (!string.IsNullOrEmpty(選択中)) 所属設定(選択中, (string)項.Tag); };
+                    部品.所属.Items.Add(項);
                 }
             };
 

@@ -228,10 +228,10 @@ internal static class 使用量
     private static string 書き込む成功(string 本文)
     { lock (錠)
     {
-        var 申込超 = JsonNode.Parse(本文)?.AsObject();
+        var 返事 = JsonNode.Parse(本文)?.AsObject();
         var o = 文通読み() ?? new JsonObject();
         var 項目列 = new JsonArray();
-        foreach (var x in 申込超?["limits"]?.AsArray() ?? new JsonArray())
+        foreach (var x in 返事?["limits"]?.AsArray() ?? new JsonArray())
         {
             if (x == null) continue;
             string 件類 = (string?)x["kind"] ?? "";
@@ -327,10 +327,10 @@ internal static class 使用量
         DateTime? 最初 = null;
         try
         {
-            var 入力の履歴題 = Path.Combine(
+            var 入力の履歴置き場 = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 ".claude", "projects");
-            foreach (var f in new DirectoryInfo(入力の履歴題).GetFiles("*.jsonl", SearchOption.AllDirectories))
+            foreach (var f in new DirectoryInfo(入力の履歴置き場).GetFiles("*.jsonl", SearchOption.AllDirectories))
             {
                 if (f.LastWriteTime <= 以降) continue; // この中に以降の行は無い
                 var 時刻 = 枠内の最初の時刻(f, 以降);

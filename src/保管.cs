@@ -102,8 +102,8 @@ internal static class 保管
             var n = fs.Read(buf, 0, 戻る);
             // Cutting into the file mid-way may split a multi-byte UTF-8 character at the start of
             // the buffer; only the first line is affected, and the last line is the one used.
-            var 行らち = Encoding.UTF8.GetString(buf, 0, n).Split('\n').Where(x => x.Trim().Length > 0).ToArray();
-            return 行らち.Length > 0 ? 行らち[^1] : null;
+            var 行たち = Encoding.UTF8.GetString(buf, 0, n).Split('\n').Where(x => x.Trim().Length > 0).ToArray();
+            return 行たち.Length > 0 ? 行たち[^1] : null;
         }
         catch { return null; }
     }

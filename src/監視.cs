@@ -113,7 +113,7 @@ internal static class 監視
     private static void 状態を割り当てる(List<窓行> 窓)
     {
         // プロセスごとの情報
-        var prNo = new Dictionary<int, string>();   // プロセス → 再開する会話ID
+        var 会話ID = new Dictionary<int, string>();   // プロセス → 再開する会話ID
         var parent = new Dictionary<int, int>();
         var cpu = new Dictionary<int, double>();
         foreach (var p in Process.GetProcessesByName("claude"))
@@ -122,7 +122,7 @@ internal static class 監視
             {
                 var cmd = Win32.コマンドライン取得(p.Id) ?? "";
                 var m = 再開抽出.Match(cmd);
-                prNo[p.Id] = m.Success ? m.Groups[1].Value : "";
+                会話ID[p.Id] = m.Success ? m.Groups[1].Value : "";
                 parent[p.Id] = 親プロセスID(p.Id);
                 var 今 = p.TotalProcessorTime;
                 // 前回CPU keeps the CPU time seen on the previous call, so the value here is the
@@ -146,7 +146,7 @@ internal static class 監視
 
         var 会話 = new Dictionary<int, FileInfo>();           // プロセス → 会話
         var 使用済 = new HashSet<string>();
-        foreach (var kv in prNo)
+        foreach (var kv in 会話ID)
             if (!string.IsNullOrEmpty(kv.Value) && 台帳.TryGetValue(kv.Value, out var f))
             {
                 会話[kv.Key] = f;
@@ -154,7 +154,7 @@ internal static class 監視
             }
 
         // --resume が無い(新規タブ)ものは、起動時刻の近い未使用の会話から
-        foreach (var pid in System.Linq.Enumerable.OrderBy(prNo.Keys, x => x))
+        foreach (var pid in System.Linq.Enumerable.OrderBy(会話ID.Keys, x => x))
         {
             if (会話.ContainsKey(pid)) continue;
             DateTime? 開始 = null;
@@ -180,7 +180,7 @@ internal static class 監視
         }
 
         // 各プロセス → どの窓か
-        foreach (var pid in prNo.Keys)
+        foreach (var pid in 会話ID.Keys)
         {
             会話.TryGetValue(pid, out var f);
             var cwd = "";
@@ -214,14 +214,14 @@ internal static class 監視
                 : 経過 < 180 ? (2, "返事待ち", "#FFE3D24A")
                 : (3, "放置", "#FF7A7A85");
 
-            var 番号 = 対応する窓(窓, cwd);
-            if (番号 != null)
+            var 該当窓 = 対応する窓(窓, cwd);
+            if (該当窓 != null)
             {
-                番号.タブ数++;
+                該当窓.タブ数++;
                 // A window can host several sessions; the lowest rank wins, so one running tab
                 // colours the whole row green while タブ数 counts all of them.
-                if (rank < 番号.順位) { 番号.順位 = rank; 番号.状態 = lab; 番号.ランプ色 = rgb; }
-                if (経過 < 番号.経過分) 番号.経過分 = 経過;
+                if (rank < 該当窓.順位) { 該当窓.順位 = rank; 該当窓.状態 = lab; 該当窓.ランプ色 = rgb; }
+                if (経過 < 該当窓.経過分) 該当窓.経過分 = 経過;
             }
         }
 
