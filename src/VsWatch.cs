@@ -640,7 +640,7 @@ namespace Watchtower
 
         #region 行の組み立て
 
-        private 監視塔窓.行部品 行作成(int 段)
+        private 行部品 行作成(int 段)
         {
             var 枠 = new Border
             {
@@ -652,7 +652,7 @@ namespace Watchtower
                 BorderThickness = new Thickness(2),
                 BorderBrush = Brushes.Transparent
             };
-            var 部品 = new 監視塔窓.行部品 { 枠 = 枠 };
+            var 部品 = new 行部品 { 枠 = 枠 };
 
             var 土台 = new Grid();
             土台.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });

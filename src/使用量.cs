@@ -46,7 +46,7 @@ internal static class 使用量
 
     private static readonly HttpClient 通信 = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
     private static DateTime 最終手動 = DateTime.MinValue;
-    private static int 現在の間隔秒 = 60;
+    private static int 現在の間隔秒 = 最短間隔秒;
     private static string 前回の中身 = "";
     private static readonly object 錠 = new object();
     private static readonly Regex 時刻抽出 = new Regex("\"timestamp\"\\s*:\\s*\"([^\"]+)\"", RegexOptions.Compiled);

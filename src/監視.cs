@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
@@ -57,20 +58,20 @@ internal static class 監視
     private static string 会話置き場 =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".claude", "projects");
 
-    private static readonly System.Text.RegularExpressions.Regex 再開抽出 =
-        new(@"--resume=([0-9a-f\-]{36})", System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex 再開抽出 =
+        new(@"--resume=([0-9a-f\-]{36})", RegexOptions.Compiled);
     private static readonly Dictionary<int, TimeSpan> 前回CPU = new();
 
     /// <summary>現に開いているもの。VS Code・Chrome。</summary>
     public static List<窓行> 現状取得()
     {
         var 一覧 = new List<窓行>();
-        var vsPid = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(Process.GetProcessesByName("Code"), p => p.Id));
-        var chPid = System.Linq.Enumerable.ToHashSet(System.Linq.Enumerable.Select(Process.GetProcessesByName("chrome"), p => p.Id));
+        var vsPid = Process.GetProcessesByName("Code").Select(p => p.Id).ToHashSet();
+        var chPid = Process.GetProcessesByName("chrome").Select(p => p.Id).ToHashSet();
 
         foreach (var w in Win32.可視ウインドウ一覧())
         {
-            if (System.Linq.Enumerable.Contains(vsPid, w.プロセスID) && w.題名.EndsWith("Visual Studio Code"))
+            if (vsPid.Contains(w.プロセスID) && w.題名.EndsWith("Visual Studio Code"))
             {
                 var 本体 = Regex.Replace(w.題名, @"\s*-\s*Visual Studio Code$", "");
                 var 区 = Regex.Split(本体, @"\s+-\s+");
@@ -84,7 +85,7 @@ internal static class 監視
                     照合 = 正規化(場)
                 });
             }
-            else if (System.Linq.Enumerable.Contains(chPid, w.プロセスID) && w.題名.EndsWith("Google Chrome"))
+            else if (chPid.Contains(w.プロセスID) && w.題名.EndsWith("Google Chrome"))
             {
                 var 本体 = Regex.Replace(w.題名, @"\s*-\s*Google Chrome$", "");
                 // The key uses only the first 24 characters of the title, so tabs whose titles
@@ -154,15 +155,15 @@ internal static class 監視
             }
 
         // --resume が無い(新規タブ)ものは、起動時刻の近い未使用の会話から
-        foreach (var pid in System.Linq.Enumerable.OrderBy(会話ID.Keys, x => x))
+        foreach (var pid in 会話ID.Keys.OrderBy(x => x))
         {
             if (会話.ContainsKey(pid)) continue;
             DateTime? 開始 = null;
             try { using var 相手 = Process.GetProcessById(pid); 開始 = 相手.StartTime; } catch { }
             if (開始 == null) continue;
-            var cand = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderBy(System.Linq.Enumerable.Where(台帳.Values,
-                f => f.CreationTime >= 開始.Value.AddSeconds(-15) && !使用済.Contains(Path.GetFileNameWithoutExtension(f.Name))),
-                f => f.CreationTime));
+            var cand = 台帳.Values
+                .Where(f => f.CreationTime >= 開始.Value.AddSeconds(-15) && !使用済.Contains(Path.GetFileNameWithoutExtension(f.Name)))
+                .OrderBy(f => f.CreationTime).FirstOrDefault();
             if (cand != null)
             {
                 会話[pid] = cand;
@@ -235,14 +236,14 @@ internal static class 監視
         // A session in the home folder matches the first editor window with an empty match key,
         // i.e. a window title without a folder part.
         if (正規化(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)) == 正規化(cwd))
-            return System.Linq.Enumerable.FirstOrDefault(窓, w => w.種 == 種別.VSCode && string.IsNullOrEmpty(w.照合));
+            return 窓.FirstOrDefault(w => w.種 == 種別.VSCode && string.IsNullOrEmpty(w.照合));
         var 鍵 = 正規化(Path.GetFileName(cwd.TrimEnd('\\')));
         if (string.IsNullOrEmpty(鍵)) return null;
         // An exact match on the normalised last folder name is tried first; the suffix match only
         // runs when no window matched exactly, and then the first window in list order wins. For
         // example "myapp" and "web-myapp" normalise to keys where one ends with the other.
-        return System.Linq.Enumerable.FirstOrDefault(窓, w => w.種 == 種別.VSCode && w.照合 == 鍵) ??
-               System.Linq.Enumerable.FirstOrDefault(窓, w => w.種 == 種別.VSCode && !string.IsNullOrEmpty(w.照合) && (鍵.EndsWith(w.照合) || w.照合.EndsWith(鍵)));
+        return 窓.FirstOrDefault(w => w.種 == 種別.VSCode && w.照合 == 鍵) ??
+               窓.FirstOrDefault(w => w.種 == 種別.VSCode && !string.IsNullOrEmpty(w.照合) && (鍵.EndsWith(w.照合) || w.照合.EndsWith(鍵)));
     }
 
     private static string? 作業フォルダ(FileInfo f)
