@@ -933,7 +933,8 @@ namespace Watchtower
         private void 別名設定(string キー)
         {
             if (!設定.TryGetValue(キー, out var 状態)) return;
-            var 表紙 = string.IsNullOrEmpty(状態.別名) ? キー.Replace("Ch:", "") : 状態.別名;
+            var 元の名 = キー.Replace("Ch:", "");
+            var 表紙 = string.IsNullOrEmpty(状態.別名) ? 元の名 : 状態.別名;
             string 新しい = 別名入力(表紙);
             if (新しい == null)
             {
@@ -942,7 +943,7 @@ namespace Watchtower
             }
             // When the entered name equals the key, or the key with "Ch:" stripped as it is
             // prefilled for browser rows, the alias is cleared.
-            状態.別名 = (新しい == キー || 新しい == キー.Replace("Ch:", "")) ? "" : 新しい;   // 元の名前と同じなら別名なし扱いに戻す
+            状態.別名 = (新しい == キー || 新しい == 元の名) ? "" : 新しい;   // 元の名前と同じなら別名なし扱いに戻す
             保管.記録($"別名: [{キー}] → [{新しい}]");
             保管.行設定保存(設定);
             再構築 = true;
